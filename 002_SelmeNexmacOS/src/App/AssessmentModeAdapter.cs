@@ -4,8 +4,6 @@ using System.Reactive.Subjects;
 using AutomaticAssessmentConfiguration;
 using Foundation;
 using Rxns;
-using Rxns.Interfaces;
-using Rxns.UI;
 
 namespace SelmeNex.macOS.App
 {

@@ -7,8 +7,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.Interfaces;
-using Rxns.UI;
 
 namespace SelmeNex.macOS.App
 {

@@ -1,20 +1,15 @@
 using SelmeNex.Domain.Services;
 using Xamarin.Forms;
-using Rxns.Logging;
 using ObjCRuntime;
 using WebKit;
 using Rxns;
 using System.Reactive.Linq;
-using Rxns.Interfaces;
 using CoreFoundation;
 using Foundation;
-using ReplayTestPlayer;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.App;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Browser;
-using Rxns.QuickNet;
-using Rxns.UI;
 
 namespace SelmeNex.App
 {

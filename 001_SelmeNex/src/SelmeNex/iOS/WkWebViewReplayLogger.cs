@@ -1,11 +1,8 @@
 using Foundation;
-using Rxns.Interfaces;
 using WebKit;
 using System;
 using SelmeNex.Domain.Services.Application.Remote;
 
-using Rxns.Logging;
-using ServiceProvider = SelmeNex.Domain.Services.Application.ServiceProvider;
 using Xamarin.Forms.Platform.iOS;
 
 namespace SelmeNex.iOS;

@@ -18,8 +18,6 @@ using WebKit;
 using CoreGraphics;
 using ObjCRuntime;
 using SelmeNex.Domain.Services.Application.Remote;
-using Rxns.Logging;
-using Rxns.Reactive;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Common;
 using SelmeNex.Domain.Interfaces.Remote;

@@ -11,7 +11,6 @@ using ObjCRuntime;
 using Autofac;
 using SelmeNex.AppForms;
 using Rxns;
-using Rxns.Logging;
 using SelmeNex.Domain.Services.Application;
 using System.Runtime.InteropServices;
 using Logger = SelmeNex.Domain.Services.Application.Logger;
@@ -24,7 +23,6 @@ using CoreFoundation;
 using System.Reactive.Subjects;
 using SelmeNex.AppForms.Eto;
 using SelmeNex.Domain.Services.Application.Remote;
-using SelmeNex.Maui;
 using SelmeNex.App;
 using SelmeNex.AppEto;
 

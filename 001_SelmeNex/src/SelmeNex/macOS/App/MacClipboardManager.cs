@@ -6,7 +6,7 @@ using System.Reactive;
 
 namespace SelmeNex.macOS.App
 {
-    public class MacClipboardManager : IClipboardProvider
+    public class MacClipboardManager : IClipboardProvider, IClipboardManager
     {
         public IObservable<Unit> Clean()
         {

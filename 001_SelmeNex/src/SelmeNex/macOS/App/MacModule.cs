@@ -10,7 +10,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.HttpProxy;
-using SelmeNex.Domain.Services.Application.HttpProxy.Headers;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Maui.App;
 using Rxns;
@@ -49,6 +48,7 @@ namespace SelmeNex.macOS.App
             cb.RegisterType<MacProhibitedProcesses>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<MacClipboardManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<MacProcessProvider>().AsImplementedInterfaces().SingleInstance();
+            cb.RegisterType<MacBatteryService>().AsImplementedInterfaces().SingleInstance();
             // Single instance because MainWindow is static and the constructor starts the window
             // lookup.
             cb.RegisterType<MacBrowserHost>().AsImplementedInterfaces().SingleInstance();

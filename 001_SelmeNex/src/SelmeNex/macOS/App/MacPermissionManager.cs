@@ -3,7 +3,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Maui.App;
 using Rxns;
-using Rxns.Interfaces;
 using System;
 using System.IO;
 using System.Linq;

@@ -3,7 +3,6 @@ using Foundation;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using Rxns;
-using Rxns.Interfaces;
 using System;
 using System.Linq;
 using System.Reactive;

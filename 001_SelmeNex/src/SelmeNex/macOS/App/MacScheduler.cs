@@ -1,4 +1,5 @@
 using CoreFoundation;
+using Rxns;
 using SelmeNex.App;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;

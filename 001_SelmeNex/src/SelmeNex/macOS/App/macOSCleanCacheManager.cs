@@ -4,8 +4,7 @@ using System.Reactive;
 using Foundation;
 using SelmeNex.Domain.Interfaces;
 using Rxns;
-using Rxns.Interfaces;
-using Rxns.Logging;
+using SelmeNex.Domain.Services.Application;
 using WebKit;
 
 namespace SelmeNex.macOS.App

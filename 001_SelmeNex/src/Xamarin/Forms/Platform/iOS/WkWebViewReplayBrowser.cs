@@ -18,7 +18,6 @@ using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Domain.Services.Browser;
 using Rxns;
-using Rxns.Interfaces;
 using WebKit;
 
 namespace Xamarin.Forms.Platform.iOS;
@@ -232,6 +231,8 @@ public class WkWebViewReplayBrowser : IBrowserHost {
      Action unlock=null;
      return _singleThread.WaitAsync().ToObservable().SelectMany(_=> {
       var o = new ReplaySubject<string>(1);
+      // The navigation ends when the page has loaded or failed to.
+      _isLoading.FirstAsync(loading => !loading).Select(_ => toUrl).Subscribe(o);
       return Rxn.DfrCreate(() => {
         return Rxn.Create(() => {  _webView.LoadRequest(new NSUrlRequest(new NSUrl(toUrl))); })
           .SelectMany(__ => o.FirstAsync()
