@@ -37,22 +37,25 @@ namespace SelmeNex.Domain.Services.Application
                 var server = container.Resolve<IProfileManager>();
                 var browser = container.Resolve<IBrowserHost>();
 
+                Action shutdown = () =>
+                {
+                    // Resolving every part builds the second browser host too, so only now.
+                    foreach (var part in container.Resolve<IEnumerable<IDisposeOnCloseBrowser>>().OrderBy(p => p.ShutdownSequence))
+                    {
+                        try { part.Dispose(); }
+                        catch (Exception e) { Logger.LogError($"While disposing {part.GetType().Name}", e); }
+                    }
+                    server.Dispose();
+                    foreach (var module in modules) module.Dispose();
+                    ReplayApp.Exit?.Invoke();
+                };
+
+                // Shut down before the end is passed on, as whoever started the app exits then.
                 return browser.Init()
                     .SelectMany(_ => browser.ShowSplashScreen(status => RunStartupActions(container, status)))
                     .SelectMany(_ => browser.ShowBrowserForm(consts.IndexHtml))
                     .Select(_ => Unit.Default)
-                    .Finally(() =>
-                    {
-                        // Resolving every part builds the second browser host too, so only now.
-                        foreach (var part in container.Resolve<IEnumerable<IDisposeOnCloseBrowser>>().OrderBy(p => p.ShutdownSequence))
-                        {
-                            try { part.Dispose(); }
-                            catch (Exception e) { Logger.LogError($"While disposing {part.GetType().Name}", e); }
-                        }
-                        server.Dispose();
-                        foreach (var module in modules) module.Dispose();
-                        ReplayApp.Exit?.Invoke();
-                    });
+                    .Do(_ => { }, _ => shutdown(), shutdown);
             }).SubscribeOn(TaskPoolScheduler.Default);
         }
 

@@ -255,8 +255,6 @@ namespace AppKit
         /// <summary>Takes the answered path; false (with a reason printed) if the panel would not allow it.</summary>
         internal virtual bool Accept(string path)
         {
-            var type = RequiredFileType ?? AllowedFileTypes?.FirstOrDefault();
-            if (!string.IsNullOrEmpty(type) && !path.EndsWith("." + type, StringComparison.OrdinalIgnoreCase)) path += "." + type;
             var folder = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
             {
