@@ -39,6 +39,12 @@ namespace SelmeNex.macOS.Tests
         }
 
         [Fact]
+        public void Ui_work_runs_on_the_main_thread()
+        {
+            Assert.Equal("main", InProcess.Ui.InvokeOnUiThread("ThreadName", () => Thread.CurrentThread.Name).WaitR());
+        }
+
+        [Fact]
         public void The_battery_is_reported_not_charging_at_level_0()
         {
             var status = new MacBatteryService(InProcess.Ui).GetStatus().WaitR();
