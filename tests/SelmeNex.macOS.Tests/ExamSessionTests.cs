@@ -20,6 +20,30 @@ namespace SelmeNex.macOS.Tests
         }
 
         [Fact]
+        public void A_dialog_asked_while_another_is_up_waits_for_it_and_the_exam_goes_on()
+        {
+            using var app = new ProgramRun("launch com.google.Chrome", "launch com.apple.Terminal");
+            app.WaitFor("is not allowed during the exam");
+            app.Send("answer 1");
+            app.WaitFor("is not allowed during the exam", times: 2);
+            app.Send("answer 1");
+            app.WaitForExamPage();
+
+            app.Send("quit");
+            app.WaitFor("sheet alert (Informational): Exit?");
+            app.Send("quit");
+            app.WaitFor("Cancelled terminate app request", times: 2);
+            app.Send("answer 2");
+            app.WaitFor("sheet alert (Informational): Exit?", times: 2);
+            app.Send("answer 2");
+            app.WaitFor("Exit cancelled, the exam goes on", times: 2);
+            app.Send("quit");
+            app.WaitFor("sheet alert (Informational): Exit?", times: 3);
+            app.Send("answer 1");
+            Assert.Equal(0, app.WaitForExit());
+        }
+
+        [Fact]
         public void The_page_asking_to_end_the_exam_cleans_up_stops_the_server_and_exits()
         {
             using var app = new ProgramRun();

@@ -38,10 +38,10 @@ namespace SelmeNex.macOS.Tests
 
         public void Send(string command) => _process.StandardInput.WriteLine(command);
 
-        public void WaitFor(string text, int seconds = 20)
+        public void WaitFor(string text, int seconds = 20, int times = 1)
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!Output.Contains(text))
+            while (Output.Split(text).Length <= times)
             {
                 Assert.True(DateTime.Now < until, $"'{text}' not seen in:\n{Output}");
                 Thread.Sleep(50);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -87,7 +88,8 @@ namespace SelmeNex.App.App.Browser
 
         private void AskToExit()
         {
-            _dialogs.ShowQuestion("Are you sure you want to exit the exam?", "Exit?")
+            // Dialogs wait for each other; asked off the main thread, the wait never blocks it.
+            Observable.Defer(() => _dialogs.ShowQuestion("Are you sure you want to exit the exam?", "Exit?")).SubscribeOn(TaskPoolScheduler.Default)
                 .Do(answer =>
                 {
                     if (answer == AppDialogResult.Ok) AdminAction_Exit();
@@ -106,7 +108,8 @@ namespace SelmeNex.App.App.Browser
                 if (running.HasExited) return;
                 running.Kill();
                 Logger.LogInfo($"Ended prohibited app {process.Name} ({process.ProcessId})");
-                _dialogs.ShowInfo($"{process.Name} is not allowed during the exam and was closed.", "App closed").Until(e => Logger.LogError("Failed to tell the user", e));
+                Observable.Defer(() => _dialogs.ShowInfo($"{process.Name} is not allowed during the exam and was closed.", "App closed")).SubscribeOn(TaskPoolScheduler.Default)
+                    .Until(e => Logger.LogError("Failed to tell the user", e));
             }
             catch (ArgumentException)
             {
