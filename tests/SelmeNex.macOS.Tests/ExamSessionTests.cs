@@ -44,6 +44,20 @@ namespace SelmeNex.macOS.Tests
         }
 
         [Fact]
+        public void The_display_is_kept_awake_during_the_exam_and_let_sleep_when_it_ends()
+        {
+            using var app = new ProgramRun();
+            app.WaitForExamPage();
+            app.WaitFor("[host] power assertion NoDisplaySleepAssertion", 40);
+
+            app.Send("quit");
+            app.WaitFor("sheet alert (Informational): Exit?");
+            app.Send("answer 1");
+            Assert.Equal(0, app.WaitForExit());
+            Assert.Contains("released", app.Output);
+        }
+
+        [Fact]
         public void The_page_asking_to_end_the_exam_cleans_up_stops_the_server_and_exits()
         {
             using var app = new ProgramRun();

@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -29,7 +31,9 @@ namespace SelmeNex.macOS.Tests
 
             var first = Task.Run(() => dialogs.ShowQuestion("First?", "Exit?").WaitR());
             Thread.Sleep(500);
-            var second = Task.Run(() => dialogs.ShowQuestion("Second?", "Exit?").WaitR());
+            var second = Task.Run(() => InProcess.Ui.InvokeOnUiThread("Ask", () => dialogs.ShowQuestion("Second?", "Exit?")).WaitR().WaitR());
+            Thread.Sleep(500);
+            Assert.True(Task.Run(() => InProcess.Ui.InvokeOnUiThread("Free", () => 0).WaitR()).Wait(2000));
             HostConsole.Run("answer 1");
             Assert.Equal(AppDialogResult.Ok, first.Result);
             Assert.False(second.Wait(300));
@@ -39,9 +43,14 @@ namespace SelmeNex.macOS.Tests
         }
 
         [Fact]
-        public void Ui_work_runs_on_the_main_thread()
+        public void Ui_work_runs_on_the_main_thread_and_work_that_ends_at_once_is_not_reported_stalled()
         {
             Assert.Equal("main", InProcess.Ui.InvokeOnUiThread("ThreadName", () => Thread.CurrentThread.Name).WaitR());
+
+            var ui = new MacScheduler();
+            typeof(MacScheduler).GetField("_timeout", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ui, TimeSpan.FromMilliseconds(200));
+            var output = InProcess.Output(() => { ui.InvokeOnUiThread("AtOnce", Observable.Return(1)).WaitR(); Thread.Sleep(600); });
+            Assert.DoesNotContain("Stalled on AtOnce", output);
         }
 
         [Fact]

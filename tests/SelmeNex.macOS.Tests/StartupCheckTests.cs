@@ -62,7 +62,9 @@ namespace SelmeNex.macOS.Tests
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             var handoff = new HandoffLockdown();
 
-            var output = InProcess.Output(() => handoff.OnStart.WaitR());
+            InProcess.Output(() => handoff.OnStart.WaitR());
+            Assert.False(File.Exists(settings));
+            var output = InProcess.Output(() => handoff.OnStart.WaitR(), enforceLockdowns: true);
             var during = File.ReadAllText(settings);
             handoff.Dispose();
 

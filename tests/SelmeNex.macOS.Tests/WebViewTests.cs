@@ -44,6 +44,14 @@ namespace SelmeNex.macOS.Tests
 
             app.WaitFor("File Saved to");
             Assert.Contains("SelmeNex exam", File.ReadAllText(target));
+
+            app.Send("click blob:http://localhost:8886/index.html");
+            app.WaitFor("Download finished", times: 2);
+            app.Send("answer /proc/exam.dat"); // a folder that takes no files
+            app.WaitFor("Failed to copy file");
+            System.Threading.Thread.Sleep(500);
+            Assert.DoesNotContain("Removing existing download", app.Output);
+            Assert.Equal(2, app.Output.Split("File Saved to").Length);
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace SelmeNex.macOS.App
             {
                 return Rxn.Create(() =>
                 {
-                    if (ReplayApp.DEBUG_EnforceOsLockdowns)
+                    if (!ReplayApp.DEBUG_EnforceOsLockdowns)
                     {
                         return;
                     }

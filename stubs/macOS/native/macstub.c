@@ -1,5 +1,5 @@
-/* Stand-in for two macOS C functions (Foundation's NSSearchPathForDirectoriesInDomains and IOKit's
- * IOPMAssertionCreateWithName), built by stubs/macOS/macOS.csproj with this machine's gcc.
+/* Stand-in for three macOS C functions (Foundation's NSSearchPathForDirectoriesInDomains and IOKit's
+ * IOPMAssertionCreateWithName and IOPMAssertionRelease), built by stubs/macOS/macOS.csproj with this machine's gcc.
  *
  * Handle formats of the stand-in (read by CoreFoundation.CFString / CFArray in the C# part):
  *   CFString handle: pointer to a NUL-terminated UTF-8 string.
@@ -77,5 +77,15 @@ int32_t IOPMAssertionCreateWithName(const char *assertionType, uint32_t assertio
            assertionType ? assertionType : "(null)", assertionLevel, assertionName ? assertionName : "(null)");
     fflush(stdout);
     if (assertionID) *assertionID = __atomic_add_fetch(&next_id, 1, __ATOMIC_SEQ_CST);
+    return 0;
+}
+
+/* IOReturn IOPMAssertionRelease(IOPMAssertionID id)
+ * Prints the release and returns kIOReturnSuccess (0). */
+int32_t IOPMAssertionRelease(uint32_t assertionID)
+{
+    fflush(stdout);
+    printf("[host] power assertion %u released\n", assertionID);
+    fflush(stdout);
     return 0;
 }

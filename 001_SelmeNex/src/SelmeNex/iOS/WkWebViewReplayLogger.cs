@@ -25,14 +25,14 @@ public class WkWebViewReplayLogger : WKScriptMessageHandler
 
     /// <summary>
     /// Wraps each console method so the text is posted to the app and the original method still
-    /// runs. Each argument is stringified, with objects passed through JSON.stringify, then cut to
-    /// 3000 characters and joined with ", ". For example, console.log("a", {b:1}) posts "📗 JS
-    /// [log]: a, {"b":1}".
+    /// runs. Each argument is stringified, with objects passed through JSON.stringify (String() for
+    /// those it cannot serialise, such as circular ones), then cut to 3000 characters and joined
+    /// with ", ". For example, console.log("a", {b:1}) posts "📗 JS [log]: a, {"b":1}".
     /// </summary>
     private readonly string _redirectToIwkScriptMessageHandler = @"function logg(emoji, type, args) {
       window.webkit.messageHandlers.logging.postMessage(
         `${emoji} JS ${type}: ${Object.values(args)
-          .map(v => typeof(v) === 'undefined' ? 'undefined' : typeof(v) === 'object' ? JSON.stringify(v) : v.toString())
+          .map(v => { try { return typeof(v) === 'undefined' ? 'undefined' : typeof(v) === 'object' ? JSON.stringify(v) : v.toString(); } catch (e) { return String(v); } })
           .map(v => v.substring(0, 3000))
           .join(', ')}`
       );
@@ -51,7 +51,7 @@ public class WkWebViewReplayLogger : WKScriptMessageHandler
 
     window.addEventListener('error', function(e)
     {
-        logg('💥', 'Uncaught', [`${JSON.stringify(e)}`]);
+        logg('💥', 'Uncaught', [`${e.message} (${e.filename}:${e.lineno}:${e.colno}) ${e.error && e.error.stack || ''}`]);
     });
 ".CleanJSCommentsAndLines();
     
@@ -142,6 +142,9 @@ public class WkWebViewReplayLogger : WKScriptMessageHandler
 
             return xhr;
         };
+        // Pages still see the constants (XMLHttpRequest.DONE) and pass instanceof checks.
+        window.XMLHttpRequest.prototype = OriginalXHR.prototype;
+        Object.setPrototypeOf(window.XMLHttpRequest, OriginalXHR);
     })();
 
     // Intercept fetch to log detailed network errors

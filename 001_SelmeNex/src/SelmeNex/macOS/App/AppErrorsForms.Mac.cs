@@ -41,12 +41,12 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
         {
             // ScreenSaver level puts the panel above normal app windows. A name like "report.txt"
             // gives the name field "report" and required type "txt". "a.b.c" gives "a" and "c". A
-            // blank name falls back to a new Guid and type "dat".
+            // name with no dot requires no type. A blank name falls back to a new Guid and type "dat".
             var saveAs = new NSSavePanel
             {
                 Level = NSWindowLevel.ScreenSaver,
                 NameFieldStringValue = (suggestedFilename.IsNullOrWhiteSpace($"{Guid.NewGuid()}")).Split('.').First(),
-                RequiredFileType = (suggestedFilename.IsNullOrWhiteSpace("dat").Split('.').Last()),
+                RequiredFileType = (suggestedFilename.IsNullOrWhiteSpace(".dat").Split('.').Skip(1).LastOrDefault()),
             };
 
             saveAs.Begin((r) =>
@@ -77,12 +77,10 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
 
     public IObservable<AppDialogResult> ShowQuestion(string text, string caption)
     {
-        // The permit is taken here, at call time, not at subscription. It is given back only when
-        // the FinallyR callback runs, so every returned sequence must be subscribed and allowed to
-        // finish.
-        _oneModalAtATime.Wait();
-
-        return
+        // The permit is asked for here, at call time, without blocking the caller; the sheet shows
+        // once it is granted. It is given back only when the FinallyR callback runs, so every
+        // returned sequence must be subscribed and allowed to finish.
+        return _oneModalAtATime.WaitAsync().ToObservable().SelectMany(_ =>
             _ui.InvokeOnUiThread("ShowQ", Rxn.Create<AppDialogResult>(o =>
             {
                 var msg = new XamMacMessageBox
@@ -96,7 +94,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
                 var result = msg.ShowDialog(_mainWindow, _ui);
                 // The first button (Yes) maps to Ok. Any other response maps to Cancel.
                 return result.Do(_ => Logger.LogDebug("modal finished question")).Subscribe(o);
-            })).FinallyR(() =>
+            }))).FinallyR(() =>
             {
                 _oneModalAtATime.Release();
             });
@@ -104,9 +102,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
 
     public IObservable<Unit> ShowInfo(string text, string caption)
     {
-        _oneModalAtATime.Wait();
-
-        return
+        return _oneModalAtATime.WaitAsync().ToObservable().SelectMany(_ =>
             _ui.InvokeOnUiThread("ShowInfo", Rxn.DfrCreate<AppDialogResult>(() =>
             {
                 var msg = new XamMacMessageBox
@@ -119,7 +115,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
 
                 // Which button was pressed is discarded. Callers only learn that the box closed.
                 return msg.ShowDialog(_mainWindow, _ui);
-            })).Select(_ => Unit.Default).FinallyR(() =>
+            }))).Select(_ => Unit.Default).FinallyR(() =>
             {
                 _oneModalAtATime.Release();
             });
@@ -127,9 +123,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
 
     public IObservable<Unit> ShowAlert(string text, string caption)
     {
-        _oneModalAtATime.Wait();
-
-        return
+        return _oneModalAtATime.WaitAsync().ToObservable().SelectMany(_ =>
             _ui.InvokeOnUiThread("ShowAlert", Rxn.DfrCreate<AppDialogResult>(() =>
             {
                 var msg = new XamMacMessageBox
@@ -142,7 +136,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
 
                 var result = msg.ShowDialog(_mainWindow, _ui);
                 return result;
-            })).Select(_ => Unit.Default).FinallyR(() =>
+            }))).Select(_ => Unit.Default).FinallyR(() =>
             {
                 _oneModalAtATime.Release();
             });

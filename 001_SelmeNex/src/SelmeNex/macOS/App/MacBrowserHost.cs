@@ -48,6 +48,9 @@ namespace SelmeNex.macOS.App
         [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit")]
          public static extern int IOPMAssertionCreateWithName(IntPtr assertionType, int assertionLevel, IntPtr assertionName, out int assertionID);
 
+        [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit")]
+        public static extern int IOPMAssertionRelease(int assertionID);
+
         static MacBrowserHost()
         {
         }
@@ -192,11 +195,12 @@ namespace SelmeNex.macOS.App
             CFString stopSleepAction = new CFString("Watching Clip");
             int assertionID = 0;
 
-            // The assertion is requested once, when the 29 second timer fires. The CFStrings are
-            // captured by the lambda so their handles stay alive until then.
-            return Rxn.Then(TimeSpan.FromSeconds(29), true)
+            // The assertion is requested once, when the 29 second timer fires. Disposing the handle
+            // stops the timer, releases the assertion if it was made, then frees the CFStrings.
+            return new CompositeDisposable(Rxn.Then(TimeSpan.FromSeconds(29), true)
                       .Do(_ => { IOPMAssertionCreateWithName(noDisplaySleepAssert.Handle, 255, stopSleepAction.Handle, out assertionID); })
-                      .CatchAndLogErrors();
+                      .CatchAndLogErrors(),
+                      Disposable.Create(() => { if (assertionID != 0) IOPMAssertionRelease(assertionID); }), noDisplaySleepAssert, stopSleepAction);
         }
 
         public override void Dispose()

@@ -83,10 +83,11 @@ namespace SelmeNex.macOS.App
                 {
                     try
                     {
-                        IDisposable actionTimeout = null;
+                        var actionTimeout = new SingleAssignmentDisposable();
                         // The monitor is disposed when the inner sequence ends, so the stall watch
-                        // covers the whole sequence and not only the subscribe call.
-                        actionTimeout = Errors.MonitorTimeout(name, () => toInvoke.FinallyR(() => actionTimeout?.Dispose()).Subscribe(o), _timeout, () => Logger.LogDebug("Stalled on " + name, "UIThread"), throwOnFailure: true);
+                        // covers the whole sequence and not only the subscribe call. A sequence that
+                        // ends during subscribe disposes the monitor as soon as it is assigned.
+                        actionTimeout.Disposable = Errors.MonitorTimeout(name, () => toInvoke.FinallyR(() => actionTimeout?.Dispose()).Subscribe(o), _timeout, () => Logger.LogDebug("Stalled on " + name, "UIThread"), throwOnFailure: true);
                     }
                     catch (Exception ex)
                     {

@@ -30,7 +30,7 @@ namespace SelmeNex.macOS.App
         public virtual string RunAndReadToEnd(string command, string args)
         {
             var result = new StringBuilder();
-            var process = _osServices.Run(new ProcessStartInfo
+            using var process = _osServices.Run(new ProcessStartInfo
             {
                 FileName = command,
                 Arguments = args,
@@ -40,8 +40,6 @@ namespace SelmeNex.macOS.App
                 CreateNoWindow = true
             }); ;
             process.EnableRaisingEvents = true;
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
             process.OutputDataReceived += (object _, DataReceivedEventArgs msg) =>
             {
                 try
@@ -58,8 +56,12 @@ namespace SelmeNex.macOS.App
 
             process.ErrorDataReceived += (object _, DataReceivedEventArgs msg) =>
             {
-                Rxns.Rxn.Create(() => Logger.LogInfo(msg.Data, "system_profiler"));
+                Rxns.Rxn.Create(() => Logger.LogInfo(msg.Data, "system_profiler")).Subscribe();
             };
+
+            // Reading starts only once both handlers are attached, so no early line is dropped.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
             // With stdout redirected asynchronously, waiting without a timeout also waits for the
             // output readers to finish before the result is read.

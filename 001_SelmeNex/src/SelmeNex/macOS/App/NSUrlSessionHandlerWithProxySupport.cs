@@ -47,9 +47,9 @@ namespace SelmeNex.macOS.App
 
                     // Update our view on the state of ssl policy
                     var sslPolicyErrors = trust.Evaluate();
-                    // Only a fatal trust failure rejects here. Other results fall through to the
-                    // chain check against the pins.
-                    if (sslPolicyErrors == SecTrustResult.FatalTrustFailure)
+                    // Any result but a trusted chain (Proceed or Unspecified) rejects here. A
+                    // trusted chain goes on to the chain check against the pins.
+                    if (sslPolicyErrors != SecTrustResult.Proceed && sslPolicyErrors != SecTrustResult.Unspecified)
                     {
                         Logger.LogInfo($"Certifcate Policy Error: {sslPolicyErrors}");
                         return false;

@@ -71,7 +71,7 @@ public class WkWebViewReplayBrowser : IBrowserHost {
   /// </summary>
   private static ReplaySubject<Unit> _isReady = new(1);
   public static void HostIsReady() {
-    int originalValue = Interlocked.CompareExchange(ref onceOnly, 0, 1);
+    int originalValue = Interlocked.CompareExchange(ref onceOnly, 1, 0);
     if (originalValue == 0) {
       _isReady.OnNext(Unit.Default);
       _isReady.OnCompleted();
@@ -405,7 +405,9 @@ public class ReplayWkDownloadDelegate : WKDownloadDelegate
           manager.Move(NSUrl.FromFilename(_tempDownloadToAppDir), saveTo, out var err2);
           if (err2 != null)
           {
+            // The download stays where it is, so the file is not lost.
             Logger.LogError($"Failed to copy file: {err2}");
+            return;
           }
           
           
@@ -416,8 +418,8 @@ public class ReplayWkDownloadDelegate : WKDownloadDelegate
           Logger.LogInfo("File Shared");
         }
 
-        // Runs on every branch. After a successful move the file is gone, and the existence check
-        // turns this into a no-op.
+        // Runs on every branch but a failed move. After a successful move the file is gone, and the
+        // existence check turns this into a no-op.
         DeleteDownload(_tempDownloadToAppDir);
       })
       .Until(e => Logger.LogError("failed to save as", e));
