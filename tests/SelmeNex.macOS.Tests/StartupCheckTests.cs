@@ -29,7 +29,7 @@ namespace SelmeNex.macOS.Tests
         }
 
         private static VmDetector DetectorOver(string systemProfiler) =>
-            new VmDetector(new MacVmDetectionFactory(new MacProcessProvider(), new MacSystempProfiler(new HostTool(systemProfiler))));
+            new VmDetector(new MacVmDetectionFactory(new MacProcessProvider(), new MacSystemProfiler(new HostTool(systemProfiler))));
 
         [Fact]
         public void A_hardware_overview_naming_a_virtual_machine_fails_the_check_and_this_machine_passes()

@@ -26,7 +26,7 @@ namespace SelmeNex.macOS
     public class AppDelegate : AppKit.NSApplicationDelegate
     {
         /// <summary>
-        /// Gates quitting. In this file it becomes true only when the last window closes.
+        /// Gates quitting. It becomes true when the last window closes or ReplayApp.Exit runs.
         /// </summary>
         public static bool AllowExit { get; internal set; }
 

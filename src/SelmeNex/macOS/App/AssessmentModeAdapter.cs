@@ -97,7 +97,7 @@ namespace SelmeNex.macOS.App
             Domain.Services.Application.Logger.LogInfo("Requested to begin assessment event");
 
             //If the session stops after it started, we begin it again
-            _watchForErrorAndRestart = IsStarted.Skip(1).Where(IsStarted => IsStarted == false).Do(_ =>
+            _watchForErrorAndRestart = IsStarted.Skip(1).Where(started => started == false).Do(_ =>
             {
                 Domain.Services.Application.Logger.LogError("Detected failure with assessment mode, restarting", null);
                 // Restarts the same session object, not a new one.

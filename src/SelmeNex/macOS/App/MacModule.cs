@@ -54,7 +54,7 @@ namespace SelmeNex.macOS.App
             cb.RegisterType<MacBrowserHost>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<SelmeNex.Domain.Services.Application.App.VmDetector>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<MacVmDetectionFactory>().AsImplementedInterfaces().SingleInstance();
-            cb.RegisterType<MacSystempProfiler>().AsImplementedInterfaces().SingleInstance();
+            cb.RegisterType<MacSystemProfiler>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<macOSCleanCacheManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<MacReliabilityManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<MacFilesToCrcCfg>().AsImplementedInterfaces().SingleInstance();

@@ -63,7 +63,7 @@ namespace SelmeNex.macOS.App
 
                 return _uiThread.InvokeOnUiThread("MacPermissionsLockdown",
                  EnsureAppInCorrectDir() //Note: Otherwise can't check VNC as becomes infinite loop
-                 .SelectMany(isInAppFolder => ThrowIfVNCNotDisabled()));             
+                 .SelectMany(_ => ThrowIfVNCNotDisabled()));             
             }
         }
 

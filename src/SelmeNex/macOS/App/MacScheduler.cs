@@ -100,7 +100,7 @@ namespace SelmeNex.macOS.App
         }
 
 
-        public IObservable<Unit> InvokeOnUiThread(string name, Action toInfo, TimeSpan after)
+        public IObservable<Unit> InvokeOnUiThread(string name, Action toInvoke, TimeSpan after)
         {
             return Rxns.Rxn.Create<Unit>((o) =>
             {
@@ -110,7 +110,7 @@ namespace SelmeNex.macOS.App
                 {
                     try
                     {
-                        toInfo();
+                        toInvoke();
                         o.OnNext(Unit.Default);
                         o.OnCompleted();
                     }

@@ -7,11 +7,11 @@ using System.Text;
 
 namespace SelmeNex.macOS.App
 {
-    public class MacSystempProfiler : IMacSystemProfiler
+    public class MacSystemProfiler : IMacSystemProfiler
     {
         IOsServices _osServices;
 
-        public MacSystempProfiler(IOsServices osServices)
+        public MacSystemProfiler(IOsServices osServices)
         {
             _osServices = osServices;
         }
@@ -19,8 +19,7 @@ namespace SelmeNex.macOS.App
         public string ProfileFor(string id)
         {
             // id is a system_profiler data type, such as SPHardwareDataType.
-            string systemProfile = RunAndReadToEnd("/usr/sbin/system_profiler", id);
-            return systemProfile;
+            return RunAndReadToEnd("/usr/sbin/system_profiler", id);
         }
 
         /// <summary>
@@ -38,7 +37,7 @@ namespace SelmeNex.macOS.App
                 RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
-            }); ;
+            });
             process.EnableRaisingEvents = true;
             process.OutputDataReceived += (object _, DataReceivedEventArgs msg) =>
             {
@@ -69,7 +68,7 @@ namespace SelmeNex.macOS.App
             return result.ToString();
         }
     }
-    public static class mmoexts
+    public static class SystemProfileExtensions
     {
         /// <summary>
         /// Splits on colons and line breaks, then trims. For "Model Identifier: X1" the tokens are

@@ -24,11 +24,11 @@ namespace SelmeNex.macOS.App
         {
             var scope = string.Empty;
             scope = String.Empty;
-            var start = GetSystemProfile("SPHardwareDataType");
+            var hardwareProfile = GetSystemProfile("SPHardwareDataType");
             // Values come from lowercased profiler output, so they are lowercase. They are empty
             // when a heading is absent.
-            var computer = GetComputer(start);
-            var bios = GetBios(start);
+            var computer = GetComputer(hardwareProfile);
+            var bios = GetBios(hardwareProfile);
             var services = new string[] { };
             var mobo = GetMobo(scope);
             var devices = GetDevices(scope);

@@ -36,14 +36,14 @@ namespace SelmeNex.macOS.App
 
                     var validator = new RemoteCertificatePinning();
 
-                    X509Certificate My = trust[0].ToX509Certificate();
+                    X509Certificate leaf = trust[0].ToX509Certificate();
 
                     // A leaf certificate matching a pin is accepted at once. Otherwise the system
                     // evaluation runs before the chain is checked.
-                    if (validator.IsValid(My))
+                    if (validator.IsValid(leaf))
                         return true;
                     else
-                        Logger.LogInfo($"Telbelio pinned certificate not found: {My.GetCertHashString()}");
+                        Logger.LogInfo($"Telbelio pinned certificate not found: {leaf.GetCertHashString()}");
 
                     // Update our view on the state of ssl policy
                     var sslPolicyErrors = trust.Evaluate();
@@ -57,10 +57,10 @@ namespace SelmeNex.macOS.App
 
 
                     // Accepts when the chain built from the leaf matches the pins.
-                    var iPhoneData = trust[0].ToX509Certificate2();
-                    X509Chain iPhoneChain = new X509Chain();
-                    iPhoneChain.Build(iPhoneData);
-                    return validator.IsValid(iPhoneChain);
+                    var leafCertificate = trust[0].ToX509Certificate2();
+                    X509Chain chain = new X509Chain();
+                    chain.Build(leafCertificate);
+                    return validator.IsValid(chain);
                 }
                 catch (Exception ex)
                 {

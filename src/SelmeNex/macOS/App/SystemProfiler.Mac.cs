@@ -1,7 +1,7 @@
 namespace SelmeNex.macOS.App;
 
 /// <summary>
-/// Maps an id to a profile string. Implementations are not shown here.
+/// Maps an id (a system_profiler data type) to that profile, as MacSystemProfiler does.
 /// </summary>
 public interface IMacSystemProfiler
 {

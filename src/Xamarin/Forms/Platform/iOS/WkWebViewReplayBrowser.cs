@@ -39,7 +39,7 @@ public class WkWebViewReplayBrowser : IBrowserHost {
   public readonly ISubject<ExitType> _onClosed = new System.Reactive.Subjects.Subject<ExitType>();
   public readonly ISubject<Exception> _errors = new System.Reactive.Subjects.Subject<Exception>();
   public readonly ISubject<bool> _isLoading = new System.Reactive.Subjects.Subject<bool>();
-  protected readonly List<IDisposable> cj = new();
+  protected readonly List<IDisposable> _disposables = new();
   private readonly SemaphoreSlim _singleThread = new SemaphoreSlim(1);
 
   [Preserve(Conditional = true)]
@@ -128,8 +128,8 @@ public class WkWebViewReplayBrowser : IBrowserHost {
  
 
   public virtual void Dispose() {
-     cj.DisposeAll();
-    cj.Clear();
+     _disposables.DisposeAll();
+    _disposables.Clear();
   }
 
   public IDisposable ShowDevTools() {
