@@ -49,13 +49,13 @@ namespace SelmeNex.macOS
 		{
 			AppKit.NSApplication.Init();
 
-			var loop1 = new EventLoopScheduler();
-			var _processes = new App.MacProcessProvider();
+			var spawnLoop = new EventLoopScheduler();
+			var processes = new App.MacProcessProvider();
 
 			for (int i = 0; i < 10; i++)
 			{
 				ReplayApp.Logger.LogDebug($"Run #{i}");
-				should_not_fail_when_observing_runningapps(_processes, loop1);
+				should_not_fail_when_observing_runningapps(processes, spawnLoop);
 			}
 		}
 		
@@ -314,29 +314,29 @@ namespace SelmeNex.macOS
 			// These are physical key codes, so the result does not depend on keyboard layout.
 			switch (keyCode)
 			{
-                case 122:
+                case (ushort)NSKey.F1:
                     return KeyCode.F1;
-                case 120:
+                case (ushort)NSKey.F2:
                     return KeyCode.F2;
-                case 99:
+                case (ushort)NSKey.F3:
                     return KeyCode.F3;
-                case 118:
+                case (ushort)NSKey.F4:
                     return KeyCode.F4;
-                case 96:
+                case (ushort)NSKey.F5:
                     return KeyCode.F5;
-                case 97:
+                case (ushort)NSKey.F6:
                     return KeyCode.F6;
-                case 98:
+                case (ushort)NSKey.F7:
                     return KeyCode.F7;
-                case 100:
+                case (ushort)NSKey.F8:
                     return KeyCode.F8;
-                case 101:
+                case (ushort)NSKey.F9:
                     return KeyCode.F9;
-                case 109:
+                case (ushort)NSKey.F10:
                     return KeyCode.F10;
-                case 103:
+                case (ushort)NSKey.F11:
                     return KeyCode.F11;
-                case 111:
+                case (ushort)NSKey.F12:
                     return KeyCode.F12;
                 default:
                     return null;
@@ -346,28 +346,28 @@ namespace SelmeNex.macOS
 		private void FixSpecialKeys(NSEvent theEvent)
 		{
 			//fixup web-view paste
-			var isPressingCtrlCommand = ((long)theEvent.ModifierFlags & 0xffff0000) == 1048576;
+			var isPressingCtrlCommand = (theEvent.ModifierFlags & NSEventModifierMask.DeviceIndependentModifierFlagsMask) == NSEventModifierMask.CommandKeyMask;
 
 			if (!isPressingCtrlCommand) return;
 
 			//handle ctrl+a/c/v/x/z
 			switch (theEvent.KeyCode)
 			{
-				case 9: //ctrl+v
+				case (ushort)NSKey.V: //ctrl+v
 					// The nil target sends the action to the first responder, such as focused web
 					// content.
 					NSApplication.SharedApplication.SendAction(new Selector("paste:"), null, this);
 					break;
-				case 8: //ctrl+c
+				case (ushort)NSKey.C: //ctrl+c
 					NSApplication.SharedApplication.SendAction(new Selector("copy:"), null, this);
 					break;
-				case 7: //ctrl+x
+				case (ushort)NSKey.X: //ctrl+x
 					NSApplication.SharedApplication.SendAction(new Selector("cut:"), null, this);
 					break;
-				case 6: //ctrl+z
+				case (ushort)NSKey.Z: //ctrl+z
 					NSApplication.SharedApplication.SendAction(new Selector("undo:"), null, this);
 					break;
-				case 0: //ctrl+a
+				case (ushort)NSKey.A: //ctrl+a
 					NSApplication.SharedApplication.SendAction(new Selector("selectAll:"), null, this);
 					break;
 			}

@@ -134,8 +134,7 @@ public class XamMacReplayDialogFactory : IReplayUIDialogFactory
                     Type    = NSAlertStyle.Critical
                 };
 
-                var result = msg.ShowDialog(_mainWindow, _ui);
-                return result;
+                return msg.ShowDialog(_mainWindow, _ui);
             }))).Select(_ => Unit.Default).FinallyR(() =>
             {
                 _oneModalAtATime.Release();
@@ -366,8 +365,8 @@ public class XamMacMessageBox
             var eventchar = theEvent.CharactersIgnoringModifiers;
             var flags = theEvent.ModifierFlags & NSEventModifierMask.DeviceIndependentModifierFlagsMask;
             var commandPeriod = flags.HasFlag(NSEventModifierMask.CommandKeyMask);
-            // && binds tighter than ||. 53 is the Escape key code.
-            if (flags == 0 && theEvent.KeyCode == 53 || (commandPeriod && eventchar == "."))
+            // && binds tighter than ||.
+            if (flags == 0 && theEvent.KeyCode == (ushort)NSKey.Escape || (commandPeriod && eventchar == "."))
             {
                 if (Window.IsSheet)
                 {

@@ -18,8 +18,8 @@ namespace SelmeNex.macOS.App
         public IObservable<BatteryStatus> GetStatus()
         {
             bool? isCharging = false;
-            float? level = 00f;
-            int? timeLeft = 00;
+            float? level = 0f;
+            int? timeLeft = 0;
 
             // Built on the UI thread. An exception there still yields the same default status.
             return _ui.InvokeOnUiThread("BatteryStatus", () =>

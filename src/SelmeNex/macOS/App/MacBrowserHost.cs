@@ -122,7 +122,7 @@ namespace SelmeNex.macOS.App
 
             // Not awaited; errors are only logged, so construction succeeds even if the window
             // lookup fails.
-            DiscoverMainWindowAndStyle().CatchAndLogErrors(); ;
+            DiscoverMainWindowAndStyle().CatchAndLogErrors();
         }
 
         public override IObservable<Unit> MakeFullScreen()

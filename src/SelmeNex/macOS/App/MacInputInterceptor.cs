@@ -36,7 +36,7 @@ namespace SelmeNex.macOS.App
                     {
                         return null;
                     }
-                    else if (eventarg.ModifierFlags.HasFlag(NSEventModifierMask.CommandKeyMask) && eventarg.KeyCode == 47)
+                    else if (eventarg.ModifierFlags.HasFlag(NSEventModifierMask.CommandKeyMask) && eventarg.KeyCode == (ushort)NSKey.Period)
                     {
                         return null;
                     }

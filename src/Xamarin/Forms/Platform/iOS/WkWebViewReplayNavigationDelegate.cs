@@ -10,7 +10,6 @@ using SelmeNex.iOS;
 using Rxns;
 using WebKit;
 using SelmeNex.Domain.Services.Application.Remote;
-using SelmeNex.Domain.Services.Application.Remote;
 
 namespace Xamarin.Forms.Platform.iOS
 {
@@ -294,8 +293,7 @@ namespace Xamarin.Forms.Platform.iOS
 
                 // Must be assigned before the back-button check, which reads it.
                 _lastEvent = navigationEvent;
-                var r = navigationAction.Request;
-                var lastUrl = r.Url.ToString();
+                var lastUrl = navigationAction.Request.Url.ToString();
 
                 if (ReplayApp.FEATURE_HardwareBackButtonProtection && ShouldBlockBackButtonUnlessInTests(webView, lastUrl, navigationAction.NavigationType))
                 {
