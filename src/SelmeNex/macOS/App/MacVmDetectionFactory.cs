@@ -23,7 +23,6 @@ namespace SelmeNex.macOS.App
         public override EnvironmentDetectionContext Detect()
         {
             var scope = string.Empty;
-            scope = String.Empty;
             var hardwareProfile = GetSystemProfile("SPHardwareDataType");
             // Values come from lowercased profiler output, so they are lowercase. They are empty
             // when a heading is absent.
